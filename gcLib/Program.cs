@@ -29,20 +29,24 @@ namespace gcLib
             uint numThreadsPerCore = uint.Parse(args[2]);
             string q = digits == 0 ? Console.In.ReadToEnd() : MakeEvenNumber(digits);
 
-            string error = q.Length == 0 || !q.All(char.IsAsciiDigit) ? "Q must be a number made of the digits 0 to 9."
-                : "02468".IndexOf(q[^1]) < 0 ? "Q must be even."
-                : BigInteger.Parse(q) < 4 ? "Q must be at least 4."
-                : null;
-            if (error != null)
+            if (q.Length == 0 || !q.All(char.IsAsciiDigit))
             {
-                Console.Error.Write(error);
-                return 1;
+                return Fail("Q must be a number made of the digits 0 to 9.");
+            }
+            BigInteger number = BigInteger.Parse(q);
+            if (!number.IsEven)
+            {
+                return Fail("Q must be even.");
+            }
+            if (number < 4)
+            {
+                return Fail("Q must be at least 4.");
             }
 
-            BigInteger p1 = FindP1(BigInteger.Parse(q), numThreadsPerCore);
+            BigInteger p1 = FindP1(number, numThreadsPerCore);
             int ret = p1 > 0 ? 1 : 0;
             string sp1 = ret > 0 ? p1.ToString() : string.Empty;
-            string sp2 = ret > 0 ? (BigInteger.Parse(q) - p1).ToString() : string.Empty;
+            string sp2 = ret > 0 ? (number - p1).ToString() : string.Empty;
 
             List<string> lines = new List<string> { ret.ToString() };
             if (digits == 0)
@@ -62,6 +66,12 @@ namespace gcLib
             }
             Console.Out.Write(string.Join("\n", lines));
             return 0;
+        }
+
+        private static int Fail(string message)
+        {
+            Console.Error.Write(message);
+            return 1;
         }
 
         /// <summary>

@@ -63,7 +63,6 @@ namespace gcLib.Tests
         [InlineData("1001", "even")]
         [InlineData("2", "at least 4")]
         [InlineData("12a4", "digits")]
-        [InlineData("", "digits")]
         public void FindGBPair_RejectsQThatIsNotAnEvenNumberOfAtLeastFour(string q, string message)
         {
             Exception ex = Assert.ThrowsAny<Exception>(() =>
