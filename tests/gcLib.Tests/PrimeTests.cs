@@ -110,7 +110,7 @@ namespace gcLib.Tests
                 process.Kill();
             }
 
-            Assert.ThrowsAny<Exception>(() => run.GetAwaiter().GetResult());
+            Assert.ThrowsAny<Exception>(() => run.Wait(TimeSpan.FromSeconds(30)));
         }
 
         [Fact]
