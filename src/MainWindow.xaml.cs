@@ -366,12 +366,13 @@ namespace gccWpf
 
         private async Task FindGBPairAsync()
         {
-            // The whole run, including setting bound properties, executes on a thread-pool thread.
-            // WPF marshals PropertyChanged for scalar bindings, but controls are accessed only
-            // through Dispatcher.Invoke.
+            // Calculating is set here, on the dispatcher thread, so that a second click sees it.
+            // The rest of the run, including setting bound properties, executes on a thread-pool
+            // thread. WPF marshals PropertyChanged for scalar bindings, but controls are accessed
+            // only through Dispatcher.Invoke.
+            Calculating = true;
             await Task.Run(() =>
             {
-                Calculating = true;
                 ExecTime = "00:00:00:00.000";
                 // DispatcherTimer.Start is called from a thread-pool thread here. The timer still
                 // ticks on the dispatcher thread it was created on.
@@ -572,10 +573,10 @@ namespace gccWpf
                 // same tick.
                 Random rand = new Random();
                 int numberOfDigits = 10;
-                int min = (int)Math.Pow(10, (numberOfDigits - 1));
-                int max = (int)Math.Pow(10, numberOfDigits) - 1;
+                long min = (long)Math.Pow(10, (numberOfDigits - 1));
+                long max = (long)Math.Pow(10, numberOfDigits) - 1;
 
-                int longnum = Math.Abs(rand.Next(min, max));
+                long longnum = Math.Abs(rand.NextInt64(min, max));
 
                 sb.Append(longnum.ToString());
             } while ((ulong)sb.Length < Digits && !Stopped);
