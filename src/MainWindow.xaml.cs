@@ -163,7 +163,7 @@ namespace gccWpf
         /// <summary>
         /// Number of trailing characters kept after the ellipsis in a shortened display string.
         /// </summary>
-        const int _remove = 3;
+        const int _SmallTailLength = 3;
         private string _QSmall = string.Empty;
         public string QSmall
         {
@@ -351,9 +351,9 @@ namespace gccWpf
             if (big.Length > _SmallLimit)
             {
                 StringBuilder sb = new StringBuilder();
-                sb.Append(big.Substring(0, _SmallLimit - _remove));
+                sb.Append(big.Substring(0, _SmallLimit - _SmallTailLength));
                 sb.Append("...");
-                sb.Append(big.Substring(big.Length - _remove, _remove));
+                sb.Append(big.Substring(big.Length - _SmallTailLength, _SmallTailLength));
                 ret = sb.ToString();
                 sb.Clear();
             }
