@@ -439,16 +439,16 @@ namespace gccWpf
                         }
                         else
                         {
-                            string snum = string.Empty;
-                            string smr = string.Empty;
-                            // ret > 0 means a pair was found, and snum and smr hold P1 and P2 as
+                            string sp1 = string.Empty;
+                            string sp2 = string.Empty;
+                            // ret > 0 means a pair was found, and sp1 and sp2 hold P1 and P2 as
                             // decimal strings.
-                            prime.GetGBPairUsingRM(Q, 0, out snum, out smr, out ret, NumThreadsPerCore);
+                            prime.GetGBPairUsingRM(Q, 0, out sp1, out sp2, out ret, NumThreadsPerCore);
                             if (ret > 0)
                             {                     
-                                P1 = snum;
+                                P1 = sp1;
                                 P1Small = GetSmall(P1);
-                                P2 = smr;
+                                P2 = sp2;
                                 P2Small = GetSmall(P2);
                                 CalcSucceeded = true;
 
