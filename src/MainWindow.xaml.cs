@@ -598,7 +598,7 @@ namespace gccWpf
                 if (lastDigit % 2 != 0)
                 {
                     lastDigit = lastDigit <= 8 ? lastDigit + 1 : lastDigit - 1;
-                    sb[(int)Digits - 1] = Convert.ToChar(lastDigit.ToString()[0]);
+                    sb[(int)Digits - 1] = lastDigit.ToString()[0];
                 }
 
                 Random rand1 = new Random();
@@ -607,7 +607,7 @@ namespace gccWpf
                 if (sb.Length > 1)
                 {
                     int firstDigit = rand1.Next(1, 10);
-                    sb[0] = Convert.ToChar(firstDigit.ToString()[0]);
+                    sb[0] = firstDigit.ToString()[0];
                 }
 
                 Q = sb.ToString(0, (int)Digits);
@@ -678,7 +678,7 @@ namespace gccWpf
 
             if (AllowLargeDigits)
             {
-                if (string.IsNullOrEmpty(snum) || ul == 0 || ul > int.MaxValue/*2147483647*/)
+                if (string.IsNullOrEmpty(snum) || ul == 0 || ul > int.MaxValue)
                 {
                     MessageBox.Show(this, "The input digit size must be greater than zero and less than 2,147,483,648.",
                                         this.Title, MessageBoxButton.OK, MessageBoxImage.Information);
@@ -856,7 +856,7 @@ namespace gccWpf
                                 writer.Write("System Info:");
                                 writer.WriteLine();
                                 writer.Write(sysInfo.Replace("\n", Environment.NewLine));
-                                writer.WriteLine(); ;
+                                writer.WriteLine();
                                 writer.WriteLine();
                             }
                         }
